@@ -111,7 +111,7 @@ public static class PrintJobMonitor
             using var searcher = new ManagementObjectSearcher(
                 $"SELECT * FROM Win32_PrintJob WHERE Document = '{escaped}'");
 
-            foreach (var obj in searcher.Get())
+            foreach (ManagementObject obj in searcher.Get())
             {
                 var namRaw = obj["Name"]?.ToString() ?? "";
                 var pname = namRaw.Contains(',') ? namRaw[..namRaw.LastIndexOf(',')].Trim() : "";
@@ -139,7 +139,7 @@ public static class PrintJobMonitor
             using var searcher = new ManagementObjectSearcher(
                 $"SELECT * FROM Win32_Printer WHERE Name = '{escaped}'");
 
-            foreach (var obj in searcher.Get())
+            foreach (ManagementObject obj in searcher.Get())
             {
                 // Only a printer flagged WorkOffline is written back. Put() saves the change to
                 // the spooler and may fail without rights, which the catch below swallows.
@@ -225,7 +225,7 @@ public static class PrintJobMonitor
             using var searcher = new ManagementObjectSearcher(
                 "SELECT * FROM Win32_PrintJob");
 
-            foreach (var obj in searcher.Get())
+            foreach (ManagementObject obj in searcher.Get())
             {
                 var doc = obj["Document"]?.ToString() ?? "";
 

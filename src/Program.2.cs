@@ -79,7 +79,7 @@ static class Program
         if (!string.IsNullOrWhiteSpace(envBaseUrl))
             config.BaseUrl = envBaseUrl;
         else if (string.IsNullOrWhiteSpace(config.BaseUrl) || AppConfig.IsLocalDevUrl(config.BaseUrl))
-            config.BaseUrl = "https://service.example";
+            config.BaseUrl = AppConfig.DefaultBaseUrl;
 
         // A trailing slash on the base URL is trimmed so the login path never gets a double slash.
         config.StartUrl = config.BaseUrl.TrimEnd('/') + "/login";
