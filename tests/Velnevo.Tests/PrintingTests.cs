@@ -38,9 +38,13 @@ public class PrintingTests
     private static string Message(string action, string data) =>
         $$"""{"action":"{{action}}","printer_id":"p1","printer_name":"Kitchen","data":{{data}}}""";
 
-    /// <summary>Prints through the window and returns the page size of the PDF that comes out.</summary>
+    /// <summary>
+    /// Prints through the window onto the queue, taken offline first, and returns the page size
+    /// of the PDF that comes out.
+    /// </summary>
     private static async Task<(double Width, double Height)> PrintToPdf(string action, string data)
     {
+        Run("cupsdisable", "Receipt");
         Directory.CreateDirectory(PdfFolder);
         var before = Directory.GetFiles(PdfFolder);
         var reply = (await SendToWindow(Mapped(), Message(action, data)))[0];
