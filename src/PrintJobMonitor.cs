@@ -116,9 +116,10 @@ public static class PrintJobMonitor
                 var namRaw = obj["Name"]?.ToString() ?? "";
                 var pname = namRaw.Contains(',') ? namRaw[..namRaw.LastIndexOf(',')].Trim() : "";
 
-                // Unlike FindJobs, a null or empty printerName matches only jobs whose parsed
-                // printer is empty, so it does not delete across all printers.
-                if (string.Equals(pname, printerName, StringComparison.OrdinalIgnoreCase))
+                // As in FindJobs, a null or empty printerName matches the document's jobs on every
+                // printer.
+                if (string.IsNullOrEmpty(printerName) ||
+                    string.Equals(pname, printerName, StringComparison.OrdinalIgnoreCase))
                 {
                     try { obj.Delete(); } catch (Exception) { }
                 }
@@ -149,6 +150,7 @@ public static class PrintJobMonitor
                     obj["WorkOffline"] = false;
                     obj.Put();
                 }
+                obj.Dispose();
             }
         }
         catch (Exception)

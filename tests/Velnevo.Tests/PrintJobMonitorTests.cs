@@ -40,6 +40,18 @@ public class PrintJobMonitorTests : IClassFixture<HeldQueue>, IDisposable
     }
 
     [Fact]
+    public async Task WaitWithoutAPrinterNameCancelsTheBlockingJob()
+    {
+        SubmitJob(Queue, "ZFR-unnamed");
+
+        var (success, _) = await PrintJobMonitor.WaitForPrintCompletionAsync(
+            null, "ZFR-unnamed", TimeSpan.FromMilliseconds(100), TimeSpan.FromSeconds(5));
+
+        Assert.False(success);
+        Assert.Empty(PrintJobMonitor.FindJobs(Queue, "ZFR-unnamed"));
+    }
+
+    [Fact]
     public async Task JobThatLeavesTheQueueCountsAsDone()
     {
         SubmitJob(Queue, "ZFR-printed");
