@@ -71,6 +71,8 @@ static class Program
         catch (Exception ex)
         {
             LogException("Config Load Error", ex);
+            // The unreadable file is kept as config.json.bak, since the defaults are saved over it.
+            try { File.Copy(configPath, configPath + ".bak", true); } catch { }
             config = new AppConfig();
         }
 

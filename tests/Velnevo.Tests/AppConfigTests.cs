@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.Json;
 using Velnevo.Windows;
 using Xunit;
@@ -63,5 +64,31 @@ public class AppConfigTests
         Assert.Equal("Normal", read.WindowState);
         Assert.Equal("Receipt", read.PrinterMapping["Kitchen"]);
         Assert.Equal("58mm", read.PrinterPaperSizes["Kitchen"]);
+    }
+
+    [Fact]
+    public async Task UnreadableConfigIsKeptWhenTheProgramStartsOnDefaults()
+    {
+        var home = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        var path = Path.Combine(home, "SolsaVik", "config.json");
+        const string broken = """{"printer_mapping": {"Kitchen": "Receipt"}""";
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, broken);
+
+        var start = new ProcessStartInfo("mono", Path.Combine(AppContext.BaseDirectory, "Velnevo.exe")) { UseShellExecute = false };
+        start.EnvironmentVariables["XDG_CONFIG_HOME"] = home;
+        start.EnvironmentVariables["VELNEVO_BASE_URL"] = "http://127.0.0.1:1";
+        using var program = Process.Start(start)!;
+        try
+        {
+            // The program saves its settings before the window opens.
+            for (var i = 0; i < 300 && File.ReadAllText(path) == broken; i++) await Task.Delay(100);
+        }
+        finally
+        {
+            program.Kill();
+        }
+
+        Assert.Equal(broken, File.ReadAllText(path + ".bak"));
     }
 }
