@@ -70,12 +70,13 @@ namespace Velnevo.Windows
             {
                 // Content is centered on the paper but clamped so it keeps a margin inside the
                 // printable area. The upper bound is raised to at least minX, so Clamp never gets
-                // min > max.
+                // min > max. The print Graphics starts at the printable area, so the offset is
+                // taken back from the page's left edge to there.
                 _contentWidthInches = printableWidth - LeftMarginInches - RightMarginInches;
                 var centeredX = (paperWidth - _contentWidthInches) / 2f;
                 var minX = printableOffset + LeftMarginInches;
                 var maxX = printableOffset + printableWidth - RightMarginInches - _contentWidthInches;
-                _contentOffsetXInches = Math.Clamp(centeredX, minX, Math.Max(minX, maxX));
+                _contentOffsetXInches = Math.Clamp(centeredX, minX, Math.Max(minX, maxX)) - printableOffset;
             }
 
             // Size the page to its actual content so there's no dead space below the last line.

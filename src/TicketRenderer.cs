@@ -63,8 +63,9 @@ public class TicketRenderer
             var minX = printableX + LeftMarginInches;
             var maxX = printableX + printableWidth - RightMarginInches - _contentWidthInches;
             // The clamp keeps the centred block inside the printable strip. Math.Max stops a max
-            // below min from throwing when the strip is too narrow for both margins.
-            _contentOffsetXInches = Math.Clamp(centeredX, minX, Math.Max(minX, maxX));
+            // below min from throwing when the strip is too narrow for both margins. The print
+            // Graphics starts at the printable area, so printableX is taken back off.
+            _contentOffsetXInches = Math.Clamp(centeredX, minX, Math.Max(minX, maxX)) - printableX;
         }
         else
         {
