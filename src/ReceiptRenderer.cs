@@ -103,6 +103,7 @@ namespace Velnevo.Windows
             // y is in inches; for example 5.432 in becomes 543 hundredths, with the fraction
             // truncated.
             var y = RenderReceipt(g, fonts, bounds, measureOnly: true) + BottomMarginInches;
+            foreach (var font in new[] { fonts.header, fonts.body, fonts.mono, fonts.small, fonts.monoBold, fonts.total, fonts.label }) font.Dispose();
             return (int)(y * 100f);
         }
 
@@ -118,6 +119,7 @@ namespace Velnevo.Windows
             // This must follow the same path as the measuring pass with measureOnly false, or the
             // printed content will overrun or fall short of the measured page height.
             RenderReceipt(g, fonts, bounds, measureOnly: false);
+            foreach (var font in new[] { fonts.header, fonts.body, fonts.mono, fonts.small, fonts.monoBold, fonts.total, fonts.label }) font.Dispose();
 
             // The page is sized to the whole receipt, so everything prints on a single page.
             e.HasMorePages = false;
@@ -132,8 +134,9 @@ namespace Velnevo.Windows
         }
 
         /// <summary>
-        /// Returns fresh Font instances on every call, with matched sizes for the narrow and wide
-        /// layouts. Tuple positions are fixed, so the caller's field names decide each font's use.
+        /// Returns fresh Font instances on every call, which the caller disposes, with matched sizes
+        /// for the narrow and wide layouts. Tuple positions are fixed, so the caller's field names
+        /// decide each font's use.
         /// </summary>
         private (Font header, Font body, Font mono, Font small, Font monoBold, Font total, Font label) GetFonts()
         {
@@ -416,13 +419,11 @@ namespace Velnevo.Windows
                     g.Clip = prevClip;
                     g.InterpolationMode = prevInterp;
                 }
-                else if (!string.IsNullOrEmpty(name))
+                else if (!string.IsNullOrWhiteSpace(name))
                 {
                     g.FillRectangle(Brushes.Black, x, y, size, size);
-                    // Trim before Substring means a whitespace-only name throws here, since
-                    // IsNullOrEmpty does not reject it.
                     var initial = name.Trim().Substring(0, 1).ToUpperInvariant();
-                    var format = new StringFormat(StringFormat.GenericTypographic)
+                    using var format = new StringFormat(StringFormat.GenericTypographic)
                     {
                         Alignment = StringAlignment.Center,
                         LineAlignment = StringAlignment.Center
@@ -466,8 +467,9 @@ namespace Velnevo.Windows
                 }
                 using var ms = new MemoryStream(bytes);
                 // The image is copied into a new Bitmap, so it no longer depends on the
-                // MemoryStream that is disposed at the end of this scope.
-                img = new Bitmap(Image.FromStream(ms));
+                // MemoryStream or the decoded image, both disposed at the end of this scope.
+                using var decoded = Image.FromStream(ms);
+                img = new Bitmap(decoded);
             }
             catch { }
             // Two threads that miss at the same time can both fetch; the last write wins, and it
@@ -501,7 +503,7 @@ namespace Velnevo.Windows
 
         private float DrawCenteredWrapped(Graphics g, string text, Font font, Brush brush, RectangleF bounds, float y, bool measureOnly)
         {
-            var format = new StringFormat(StringFormat.GenericTypographic)
+            using var format = new StringFormat(StringFormat.GenericTypographic)
             {
                 Alignment = StringAlignment.Center,
                 LineAlignment = StringAlignment.Near,
@@ -528,7 +530,7 @@ namespace Velnevo.Windows
         /// </summary>
         private float DrawText(Graphics g, string text, Font font, Brush brush, float x, float y, float width, bool measureOnly)
         {
-            var format = new StringFormat(StringFormat.GenericTypographic)
+            using var format = new StringFormat(StringFormat.GenericTypographic)
             {
                 Alignment = StringAlignment.Near,
                 LineAlignment = StringAlignment.Near,
@@ -558,7 +560,7 @@ namespace Velnevo.Windows
 
         private float DrawCenteredText(Graphics g, string text, Font font, Brush brush, RectangleF bounds, float y, bool measureOnly)
         {
-            var format = new StringFormat(StringFormat.GenericTypographic)
+            using var format = new StringFormat(StringFormat.GenericTypographic)
             {
                 Alignment = StringAlignment.Center,
                 LineAlignment = StringAlignment.Near,
@@ -613,7 +615,7 @@ namespace Velnevo.Windows
 
             if (!string.IsNullOrEmpty(rightText) && !measureOnly)
             {
-                var format = new StringFormat(StringFormat.GenericTypographic)
+                using var format = new StringFormat(StringFormat.GenericTypographic)
                 {
                     Alignment = StringAlignment.Far,
                     LineAlignment = StringAlignment.Near
@@ -651,7 +653,7 @@ namespace Velnevo.Windows
                 return y + Math.Max(measuredLabel.Height, measuredAmount.Height) + 0.015f;
             }
 
-            var labelFormat = new StringFormat(StringFormat.GenericTypographic)
+            using var labelFormat = new StringFormat(StringFormat.GenericTypographic)
             {
                 Alignment = StringAlignment.Near
             };
@@ -659,7 +661,7 @@ namespace Velnevo.Windows
             var labelRect = new RectangleF(bounds.X, y, labelWidth, 100f);
             g.DrawString(label, font, brush, labelRect, labelFormat);
 
-            var amountFormat = new StringFormat(StringFormat.GenericTypographic)
+            using var amountFormat = new StringFormat(StringFormat.GenericTypographic)
             {
                 Alignment = StringAlignment.Far,
                 LineAlignment = StringAlignment.Near

@@ -97,6 +97,7 @@ public class TicketRenderer
         var fonts = GetFonts();
         var contentBounds = PageBounds();
         var height = Render(g, fonts, contentBounds, measureOnly: true);
+        foreach (var font in new[] { fonts.header, fonts.title, fonts.body, fonts.small, fonts.qty, fonts.station, fonts.mono }) font.Dispose();
         // Example: 4.50 in of content plus the 0.12 in margin gives 462 hundredths, truncated
         // toward zero.
         return (int)((height + BottomMarginInches) * 100f);
@@ -112,6 +113,7 @@ public class TicketRenderer
         var fonts = GetFonts();
         var drawBounds = PageBounds();
         Render(g, fonts, drawBounds, measureOnly: false);
+        foreach (var font in new[] { fonts.header, fonts.title, fonts.body, fonts.small, fonts.qty, fonts.station, fonts.mono }) font.Dispose();
         // The paper length fits the whole ticket, so everything prints on one page.
         e.HasMorePages = false;
     }
@@ -124,8 +126,8 @@ public class TicketRenderer
     }
 
     /// <summary>
-    /// New fonts are created on every call and none are disposed here. Both the measure pass and
-    /// the print pass call this, so the sizes always match.
+    /// New fonts are created on every call, and the caller disposes them after rendering. Both the
+    /// measure pass and the print pass call this, so the sizes always match.
     /// </summary>
     private (Font header, Font title, Font body, Font small, Font qty, Font station, Font mono) GetFonts()
     {
@@ -287,7 +289,7 @@ public class TicketRenderer
 
     private float DrawText(Graphics g, string text, Font font, Brush brush, float x, float y, float width, bool measureOnly)
     {
-        var format = new StringFormat(StringFormat.GenericTypographic)
+        using var format = new StringFormat(StringFormat.GenericTypographic)
         {
             Alignment = StringAlignment.Near,
             LineAlignment = StringAlignment.Near,
@@ -312,7 +314,7 @@ public class TicketRenderer
 
     private float DrawCentered(Graphics g, string text, Font font, Brush brush, RectangleF bounds, float y, bool measureOnly)
     {
-        var format = new StringFormat(StringFormat.GenericTypographic)
+        using var format = new StringFormat(StringFormat.GenericTypographic)
         {
             Alignment = StringAlignment.Center,
             LineAlignment = StringAlignment.Near,
@@ -343,7 +345,7 @@ public class TicketRenderer
         var rowHeight = DrawText(g, name, nameFont, brush, bounds.X, y, nameWidth, measureOnly) - y;
         if (!measureOnly)
         {
-            var qtyFormat = new StringFormat(StringFormat.GenericTypographic) { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Near };
+            using var qtyFormat = new StringFormat(StringFormat.GenericTypographic) { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Near };
             g.DrawString(qty, fonts.qty, brush, new RectangleF(bounds.X + nameWidth, y, qtyWidth, 100f), qtyFormat);
         }
         return y + rowHeight;
