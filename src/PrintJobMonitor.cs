@@ -29,28 +29,27 @@ public static class PrintJobMonitor
 
             foreach (var obj in searcher.Get())
             {
-                var namRaw = obj["Name"]?.ToString() ?? "";
+                var jobName = obj["Name"]?.ToString() ?? "";
                 // Win32_PrintJob names look like "printer, id", so the printer is the text before
                 // the last comma. A printer name that itself contains commas stays whole; a name
                 // with no comma gives an empty printer.
-                var pname = namRaw.Contains(',') ? namRaw[..namRaw.LastIndexOf(',')].Trim() : "";
+                var jobPrinter = jobName.Contains(',') ? jobName[..jobName.LastIndexOf(',')].Trim() : "";
 
-                var jobLevel = Convert.ToInt32(obj["JobId"]);
+                var jobId = Convert.ToInt32(obj["JobId"]);
                 var status = obj["Status"]?.ToString() ?? "";
-                // The JobStatus column goes into the record's JobStatus field, and the blocker
-                // check reads that field, not Status.
-                var doc = obj["JobStatus"]?.ToString() ?? "";
+                // The blocker check reads JobStatus, not Status.
+                var jobStatus = obj["JobStatus"]?.ToString() ?? "";
 
                 // A null or empty printerName matches jobs on every printer that carry this
                 // document name.
                 if (!string.IsNullOrEmpty(printerName) &&
-                    !string.Equals(pname, printerName, StringComparison.OrdinalIgnoreCase))
+                    !string.Equals(jobPrinter, printerName, StringComparison.OrdinalIgnoreCase))
                 {
                     obj.Dispose();
                     continue;
                 }
 
-                jobs.Add(new PrintJobInfo(jobLevel, pname, documentName, status, doc));
+                jobs.Add(new PrintJobInfo(jobId, jobPrinter, documentName, status, jobStatus));
                 obj.Dispose();
             }
         }
@@ -113,13 +112,13 @@ public static class PrintJobMonitor
 
             foreach (ManagementObject obj in searcher.Get())
             {
-                var namRaw = obj["Name"]?.ToString() ?? "";
-                var pname = namRaw.Contains(',') ? namRaw[..namRaw.LastIndexOf(',')].Trim() : "";
+                var jobName = obj["Name"]?.ToString() ?? "";
+                var jobPrinter = jobName.Contains(',') ? jobName[..jobName.LastIndexOf(',')].Trim() : "";
 
                 // As in FindJobs, a null or empty printerName matches the document's jobs on every
                 // printer.
                 if (string.IsNullOrEmpty(printerName) ||
-                    string.Equals(pname, printerName, StringComparison.OrdinalIgnoreCase))
+                    string.Equals(jobPrinter, printerName, StringComparison.OrdinalIgnoreCase))
                 {
                     try { obj.Delete(); } catch (Exception) { }
                 }
