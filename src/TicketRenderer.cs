@@ -97,7 +97,7 @@ public class TicketRenderer
         var fonts = GetFonts();
         var contentBounds = PageBounds();
         var height = Render(g, fonts, contentBounds, measureOnly: true);
-        foreach (var font in new[] { fonts.header, fonts.title, fonts.body, fonts.small, fonts.qty, fonts.station, fonts.mono }) font.Dispose();
+        foreach (var font in new[] { fonts.header, fonts.title, fonts.body, fonts.small, fonts.qty, fonts.station, fonts.strikeout }) font.Dispose();
         // Example: 4.50 in of content plus the 0.12 in margin gives 462 hundredths, truncated
         // toward zero.
         return (int)((height + BottomMarginInches) * 100f);
@@ -113,7 +113,7 @@ public class TicketRenderer
         var fonts = GetFonts();
         var drawBounds = PageBounds();
         Render(g, fonts, drawBounds, measureOnly: false);
-        foreach (var font in new[] { fonts.header, fonts.title, fonts.body, fonts.small, fonts.qty, fonts.station, fonts.mono }) font.Dispose();
+        foreach (var font in new[] { fonts.header, fonts.title, fonts.body, fonts.small, fonts.qty, fonts.station, fonts.strikeout }) font.Dispose();
         // The paper length fits the whole ticket, so everything prints on one page.
         e.HasMorePages = false;
     }
@@ -129,7 +129,7 @@ public class TicketRenderer
     /// New fonts are created on every call, and the caller disposes them after rendering. Both the
     /// measure pass and the print pass call this, so the sizes always match.
     /// </summary>
-    private (Font header, Font title, Font body, Font small, Font qty, Font station, Font mono) GetFonts()
+    private (Font header, Font title, Font body, Font small, Font qty, Font station, Font strikeout) GetFonts()
     {
         var titlePt = _isNarrow ? 13f : 16f;
         var stationPt = _isNarrow ? 12f : 14f;
@@ -142,7 +142,7 @@ public class TicketRenderer
             small: new Font("Courier New", smallPt, FontStyle.Regular),
             qty: new Font("Courier New", bodyPt, FontStyle.Bold),
             station: new Font("Courier New", stationPt, FontStyle.Bold),
-            mono: new Font("Courier New", bodyPt, FontStyle.Bold | FontStyle.Strikeout)
+            strikeout: new Font("Courier New", bodyPt, FontStyle.Bold | FontStyle.Strikeout)
         );
     }
 
@@ -150,7 +150,7 @@ public class TicketRenderer
     /// Renders the ticket. When measureOnly is true, no pixels are drawn — only the
     /// total printed height is computed, which must mirror the real render exactly.
     /// </summary>
-    private float Render(Graphics g, (Font header, Font title, Font body, Font small, Font qty, Font station, Font mono) fonts, RectangleF bounds, bool measureOnly)
+    private float Render(Graphics g, (Font header, Font title, Font body, Font small, Font qty, Font station, Font strikeout) fonts, RectangleF bounds, bool measureOnly)
     {
         var brush = Brushes.Black;
         var isCancellation = string.Equals(_ticket.Type, "cancellation", StringComparison.OrdinalIgnoreCase);
@@ -197,8 +197,7 @@ public class TicketRenderer
         y = DrawDivider(g, fonts.body, brush, bounds, y, '-', measureOnly);
         y += 0.05f;
 
-        var isCancellationStyle = isCancellation;
-        var itemNameFont = isCancellationStyle ? fonts.mono : fonts.qty;
+        var itemNameFont = isCancellation ? fonts.strikeout : fonts.qty;
 
         foreach (var item in _ticket.Items)
         {
@@ -215,7 +214,7 @@ public class TicketRenderer
             }
             // Cancellation items show their Reason and never their Notes; order items show Notes
             // only.
-            if (isCancellationStyle)
+            if (isCancellation)
             {
                 if (!string.IsNullOrEmpty(item.Reason))
                 {
@@ -334,7 +333,7 @@ public class TicketRenderer
         return DrawText(g, text, font, brush, bounds.X + indent, y, bounds.Width - indent, measureOnly);
     }
 
-    private float DrawNameQty(Graphics g, (Font header, Font title, Font body, Font small, Font qty, Font station, Font mono) fonts, Brush brush, RectangleF bounds, float y, string name, string qty, Font nameFont, bool measureOnly)
+    private float DrawNameQty(Graphics g, (Font header, Font title, Font body, Font small, Font qty, Font station, Font strikeout) fonts, Brush brush, RectangleF bounds, float y, string name, string qty, Font nameFont, bool measureOnly)
     {
         // The quantity is measured without the typographic format, so its column includes GDI+
         // default padding plus a 0.05 in gap.
