@@ -56,7 +56,7 @@ namespace Velnevo.Windows
             // hardware bounds. Each edge gets at least the margin, and content is centered horizontally.
             var pa = doc.DefaultPageSettings.PrintableArea;
             var printableWidth = pa.Width / 100f;
-            var printableOffset = pa.X / 100f; // content offset, measured from the page's left edge
+            var printableOffset = pa.X / 100f; // where the printable area starts, from the page's left edge
             var paperWidth = _paperWidthHundredths / 100f;
 
             // A zero or full-width printable area gives no usable hardware bounds, so the margins
@@ -94,8 +94,8 @@ namespace Velnevo.Windows
         {
             // A 1x1 bitmap supplies a Graphics with the same unit and text hint as printing, so
             // MeasureString results match the later drawing pass.
-            using var sized = new Bitmap(1, 1);
-            using var g = Graphics.FromImage(sized);
+            using var bmp = new Bitmap(1, 1);
+            using var g = Graphics.FromImage(bmp);
             g.PageUnit = GraphicsUnit.Inch;
             g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
             var fonts = GetFonts();
@@ -103,7 +103,7 @@ namespace Velnevo.Windows
             // y is in inches; for example 5.432 in becomes 543 hundredths, with the fraction
             // truncated.
             var y = RenderReceipt(g, fonts, bounds, measureOnly: true) + BottomMarginInches;
-            foreach (var font in new[] { fonts.header, fonts.body, fonts.mono, fonts.small, fonts.monoBold, fonts.total, fonts.label }) font.Dispose();
+            foreach (var font in new[] { fonts.header, fonts.restaurantName, fonts.mono, fonts.small, fonts.monoBold, fonts.total, fonts.label }) font.Dispose();
             return (int)(y * 100f);
         }
 
@@ -119,7 +119,7 @@ namespace Velnevo.Windows
             // This must follow the same path as the measuring pass with measureOnly false, or the
             // printed content will overrun or fall short of the measured page height.
             RenderReceipt(g, fonts, bounds, measureOnly: false);
-            foreach (var font in new[] { fonts.header, fonts.body, fonts.mono, fonts.small, fonts.monoBold, fonts.total, fonts.label }) font.Dispose();
+            foreach (var font in new[] { fonts.header, fonts.restaurantName, fonts.mono, fonts.small, fonts.monoBold, fonts.total, fonts.label }) font.Dispose();
 
             // The page is sized to the whole receipt, so everything prints on a single page.
             e.HasMorePages = false;
@@ -138,7 +138,7 @@ namespace Velnevo.Windows
         /// for the narrow and wide layouts. Tuple positions are fixed, so the caller's field names
         /// decide each font's use.
         /// </summary>
-        private (Font header, Font body, Font mono, Font small, Font monoBold, Font total, Font label) GetFonts()
+        private (Font header, Font restaurantName, Font mono, Font small, Font monoBold, Font total, Font label) GetFonts()
         {
             if (_isNarrow)
             {
@@ -173,7 +173,7 @@ namespace Velnevo.Windows
         /// </summary>
         private float RenderReceipt(
             Graphics graphics,
-            (Font header, Font body, Font mono, Font small, Font monoBold, Font total, Font label) fonts,
+            (Font header, Font restaurantName, Font mono, Font small, Font monoBold, Font total, Font label) fonts,
             RectangleF bounds,
             bool measureOnly)
         {
@@ -189,7 +189,7 @@ namespace Velnevo.Windows
             // Restaurant name — prints large and bold.
             if (!string.IsNullOrEmpty(_receipt.RestaurantName))
             {
-                y = DrawCenteredText(graphics, _receipt.RestaurantName, fonts.body, brush, bounds, y, measureOnly);
+                y = DrawCenteredText(graphics, _receipt.RestaurantName, fonts.restaurantName, brush, bounds, y, measureOnly);
             }
             if (!string.IsNullOrEmpty(_receipt.RestaurantAddress))
             {
@@ -400,20 +400,20 @@ namespace Velnevo.Windows
                 var logo = TryGetLogoImage(logoUrl);
                 if (logo != null)
                 {
-                    using var circle = new System.Drawing.Drawing2D.GraphicsPath();
+                    using var roundedSquare = new System.Drawing.Drawing2D.GraphicsPath();
                     var rect = new RectangleF(x, y, size, size);
                     // rounded square avatar with a 22% corner radius; the logo is drawn into it
                     var r = size * 0.22f;
-                    circle.AddArc(rect.X, rect.Y, r * 2, r * 2, 180, 90);
-                    circle.AddArc(rect.Right - r * 2, rect.Y, r * 2, r * 2, 270, 90);
-                    circle.AddArc(rect.Right - r * 2, rect.Bottom - r * 2, r * 2, r * 2, 0, 90);
-                    circle.AddArc(rect.X, rect.Bottom - r * 2, r * 2, r * 2, 90, 90);
-                    circle.CloseFigure();
+                    roundedSquare.AddArc(rect.X, rect.Y, r * 2, r * 2, 180, 90);
+                    roundedSquare.AddArc(rect.Right - r * 2, rect.Y, r * 2, r * 2, 270, 90);
+                    roundedSquare.AddArc(rect.Right - r * 2, rect.Bottom - r * 2, r * 2, r * 2, 0, 90);
+                    roundedSquare.AddArc(rect.X, rect.Bottom - r * 2, r * 2, r * 2, 90, 90);
+                    roundedSquare.CloseFigure();
                     // The clip and interpolation are restored so later text and lines are not
                     // confined to the avatar shape.
                     var prevClip = g.Clip;
                     var prevInterp = g.InterpolationMode;
-                    g.SetClip(circle);
+                    g.SetClip(roundedSquare);
                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                     g.DrawImage(logo, rect);
                     g.Clip = prevClip;
