@@ -44,10 +44,10 @@ namespace Velnevo.Windows
         /// </summary>
         public void Save(string configPath)
         {
-            var options = new System.Text.Json.JsonSerializerOptions
+            var options = new JsonSerializerOptions
             {
                 WriteIndented = true,
-                PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.SnakeCaseLower
+                PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower
             };
 
             var dirName = Path.GetDirectoryName(configPath);
